@@ -17,7 +17,7 @@ namespace TeldaBex
 
             // Answers CORS preflight requests on any path, so browsers allow the actual
             // cross-origin call.
-            Options("/{catchAll*}", _ =>
+            Options["/{catchAll*}"] = _ =>
             {
                 return new Response
                 {
@@ -34,9 +34,9 @@ namespace TeldaBex
                         }
                     }
                 };
-            });
+            };
 
-            Get("/ping", _ =>
+            Get["/ping"] = _ =>
             {
                 bool userSession = BrokerUtil.IsInActiveUserSession();
                 return Response.AsJson(new
@@ -45,7 +45,7 @@ namespace TeldaBex
                     sessionId = Program.DriverId,
                     currentUser = Program.CurrentUser
                 });
-            });
+            };
         }
     }
 

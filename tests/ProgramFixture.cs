@@ -1,0 +1,72 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using Microsoft.AspNet.SignalR.Client;
+using TeldaBex;
+using Xunit;
+
+namespace TeldaBex.Tests
+{
+    [CollectionDefinition("Program")]
+    public class ProgramCollection : ICollectionFixture<ProgramFixture>
+    {
+    }
+
+    /// <summary>
+    /// Runs the real Program.Main in this process, as the tray program runs, and opens SignalR
+    /// clients on its hub as the signing page does.
+    /// </summary>
+    public class ProgramFixture : IDisposable
+    {
+        public string HubUrl => "http://localhost:8008/" + Program.DriverId;
+
+        public ProgramFixture()
+        {
+            var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            var thread = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            for (var i = 0; i < 100; i++)
+            {
+                try
+                {
+                    Connect().Item1.Dispose();
+                    return;
+                }
+                catch (Exception)
+                {
+                    Thread.Sleep(200);
+                }
+            }
+            throw new TimeoutException("The hub did not start at " + HubUrl);
+        }
+
+        /// <summary>
+        /// A started connection and its DriverHub proxy; register callbacks with
+        /// <c>hub.On(...)</c> before calling hub methods. Dispose the connection at the end.
+        /// </summary>
+        public Tuple<HubConnection, IHubProxy> Connect(Action<IHubProxy> register = null)
+        {
+            if (Program.DriverId == null)
+            {
+                throw new InvalidOperationException("Program has no id yet");
+            }
+            var connection = new HubConnection(HubUrl);
+            var hub = connection.CreateHubProxy("DriverHub");
+            register?.Invoke(hub);
+            if (!connection.Start().Wait(15000))
+            {
+                throw new TimeoutException("Hub connection");
+            }
+            return Tuple.Create(connection, hub);
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName("SIGNificant Kiosk SDK"))
+            {
+                process.Kill();
+            }
+        }
+    }
+}
