@@ -32,7 +32,7 @@ namespace TeldaBex
             Log.Info("TeldaBex version " + DriverUtil.Version() + " start!");
             try
             {
-                var restart = false;
+                var restart = Array.IndexOf(args, "restart") >= 0;
 
                 CurrentUser = WindowsIdentity.GetCurrent().Name;
                 var oldId = DriverUtil.GetEnvVar("brarerix.TeldaBex.Id");

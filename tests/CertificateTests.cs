@@ -30,8 +30,8 @@ namespace TeldaBex.Tests
         {
             Dir = Path.Combine(Path.GetTempPath(), "teldabex-cert-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
-            Good = MakeCert("good", "TeldaBex Good Signer");
-            Revoked = MakeCert("revoked", "TeldaBex Revoked Signer");
+            Good = Cert("TeldaBex Good Signer");
+            Revoked = Cert("TeldaBex Revoked Signer");
             File.WriteAllText(Path.Combine(Dir, "doc.txt"), "Document to sign");
             var one = new[] { "b" };
             var data = new
@@ -97,10 +97,22 @@ namespace TeldaBex.Tests
             WorkstepPolicy = new { WorkstepTasks = new { Tasks = batches.Select((b, i) => new { Type = "Sign", Id = "f" + i, BatchId = b }) } }
         };
 
-        string MakeCert(string file, string name)
+        /// <summary>
+        /// A certificate with its private key in CurrentUser\My, made once and then reused (Mono
+        /// keeps one key per subject, so a second import of the same subject would orphan the first).
+        /// </summary>
+        string Cert(string name)
         {
-            var f = Path.Combine(Dir, file);
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 30 -subj \"/CN={name}\" -addext keyUsage=digitalSignature,nonRepudiation -keyout {f}.key -out {f}.pem");
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            var found = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(x => x.Subject == "CN=" + name && x.HasPrivateKey);
+            store.Close();
+            if (found != null)
+            {
+                return found.Thumbprint;
+            }
+            var f = Path.Combine(Dir, name.Replace(' ', '_'));
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 3650 -subj \"/CN={name}\" -addext keyUsage=digitalSignature,nonRepudiation -keyout {f}.key -out {f}.pem");
             Run("openssl", $"pkcs12 -export -in {f}.pem -inkey {f}.key -out {f}.pfx -passout pass:pw -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             Run("certmgr", $"-add -c -p pw My {f}.pfx");
             return new X509Certificate2(f + ".pfx", "pw").Thumbprint;
@@ -120,8 +132,6 @@ namespace TeldaBex.Tests
         public void Dispose()
         {
             server.Kill();
-            Run("certmgr", "-del -c My " + Good);
-            Run("certmgr", "-del -c My " + Revoked);
             Directory.Delete(Dir, true);
         }
     }

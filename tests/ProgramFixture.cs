@@ -1,15 +1,32 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Microsoft.AspNet.SignalR.Client;
 using TeldaBex;
 using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("TeldaBex.Tests.ProgramLast", "TeldaBex.Tests")]
 
 namespace TeldaBex.Tests
 {
     [CollectionDefinition("Program")]
     public class ProgramCollection : ICollectionFixture<ProgramFixture>
     {
+    }
+
+    /// <summary>
+    /// The in-process program keeps ports 8008 and 8009 until the runner ends, so tests that
+    /// start TeldaBex as a process run before the "Program" collection.
+    /// </summary>
+    public class ProgramLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(x => x.DisplayName == "Program");
+        }
     }
 
     /// <summary>
