@@ -13,6 +13,7 @@ export MONO_IOMAP=all
 cd tests/bin/Release/net48
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe TeldaBex.Tests.dll -noshadow -parallel none | tee /tmp/teldabex-tests.log
 status=${PIPESTATUS[0]}
+pkill -f "$PWD/kiosk/SIGNificant Kiosk SDK.exe"
 line=$(grep -E "Total: [0-9]+" /tmp/teldabex-tests.log | tail -1)
 total=$(echo "$line" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 failed=$(echo "$line" | sed -E 's/.*Failed: ([0-9]+).*/\1/')

@@ -48,7 +48,7 @@ namespace TeldaBex
         public Kiosk()
         {
             Sdk = new KioskSdk();
-            Sdk.Error += Error;
+            Sdk.Error += (sender, ex) => Error?.Invoke(sender, ex);
             Sdk.Event += sdk_Event;
             Sdk.Reconnect += Reconnect;
         }

@@ -92,13 +92,22 @@ namespace TeldaBex.Tests
             Assert.True(exit.Task.Wait(10000));
             Assert.True(driver.WaitForExit(10000));
             Assert.Equal(hubUrl, Wait("Server started at ", 2));
-            var pgrep = Process.Start(new ProcessStartInfo("pgrep", $"-f \"{Dir}TeldaBex.exe teldaBex:\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            driver = Process.GetProcessById(int.Parse(pgrep.StandardOutput.ReadLine()));
+            Assert.Single(Restarted());
             using (var again = new HubConnection(hubUrl))
             {
                 again.CreateHubProxy("DriverHub");
                 Assert.True(again.Start().Wait(15000));
             }
+        }
+
+        string[] Restarted()
+        {
+            var pgrep = Process.Start(new ProcessStartInfo("pgrep", $"-f \"{Path.Combine(Dir, "TeldaBex.exe")} teldaBex:\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            return pgrep.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         void Stop()
@@ -114,11 +123,16 @@ namespace TeldaBex.Tests
                 {
                 }
             }
+            for (var i = 0; i < 50 && Restarted().Length > 0; i++)
+            {
+                Array.ForEach(Restarted(), pid => Process.Start("kill", pid).WaitForExit());
+                System.Threading.Thread.Sleep(100);
+            }
         }
 
         public void Dispose()
         {
-            connection?.Dispose();
+            connection?.Stop(TimeSpan.FromSeconds(1));
             Stop();
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -39,6 +41,21 @@ namespace TeldaBex.Tests
 
         public ProgramFixture()
         {
+            // xunit under Mono gives the test domain a base directory without the trailing
+            // separator that CustomApplicationContext puts the icon name right after.
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            if (!baseDir.EndsWith("/") && !File.Exists(baseDir + "icon.ico"))
+            {
+                File.Copy(Path.Combine(baseDir, "icon.ico"), baseDir + "icon.ico");
+            }
+            // Mono's settings provider reads the entry program's config, which a test domain lacks,
+            // so the tests' App.config values are put in by hand.
+            var section = (ClientSettingsSection)ConfigurationManager.GetSection("applicationSettings/TeldaBex.Properties.Settings");
+            foreach (SettingElement setting in section.Settings)
+            {
+                var type = Properties.Settings.Default.Properties[setting.Name].PropertyType;
+                Properties.Settings.Default[setting.Name] = Convert.ChangeType(setting.Value.ValueXml.InnerText, type);
+            }
             var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             var thread = new Thread(() => main.Invoke(null, new object[] { new string[0] })) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);

@@ -1,5 +1,6 @@
 // Stand-in for the SDK licensing (xyzmo.Sdk.SdkLicense) and its licence server: a component is licensed
-// only after SetLicense; the licence server always refuses, so no licence can be fetched.
+// only after SetLicense (a null licence takes it away); the licence server always refuses, so no licence
+// can be fetched.
 using System;
 using System.Collections.Generic;
 using xyzmo.Sdk.Licensing;
@@ -42,10 +43,15 @@ namespace xyzmo.Sdk
 
         public static void SetLicense(LicensedComponent component, License license)
         {
-            if (license == null || license.Component != component)
+            if (license != null && license.Component != component)
                 throw new ArgumentException("The licence is not for " + component);
             lock (licenses)
-                licenses[component] = license;
+            {
+                if (license == null)
+                    licenses.Remove(component);
+                else
+                    licenses[component] = license;
+            }
         }
 
         public static License RetrieveFromLicenseServer(LicensedComponent component, string url, string userName, string password)

@@ -198,7 +198,10 @@ namespace xyzmo.Sdk.Kiosk
             }
             catch (Exception e)
             {
-                events.Add(() => Error?.Invoke(this, e));
+                if (pipe == stream)
+                {
+                    events.Add(() => Error?.Invoke(this, e));
+                }
             }
             finally
             {

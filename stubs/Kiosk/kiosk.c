@@ -187,10 +187,7 @@ int main(void)
     {
         width = DisplayWidth(d, screen);
         height = DisplayHeight(d, screen);
-        printf("Signing display: screen %d, %dx%d\n", screen, width, height);
     }
-    else
-        printf("No signing device (screen %d)\n", screen);
     if (d)
         XCloseDisplay(d);
 
@@ -210,7 +207,7 @@ int main(void)
         perror("kiosk");
         return 1;
     }
-    printf("Listening on %s, events from %s\n", SOCKET_PATH, path);
+    printf("Listening on %s, screen %d: %dx%d (0x0: no signing device), events from %s\n", SOCKET_PATH, screen, width, height, path);
     fflush(stdout);
 
     for (;;)

@@ -253,7 +253,9 @@ namespace PCSC.Monitoring
                         }
                         states[i].CurrentState = (IntPtr)(after & ~(long)Native.StateChanged);
                     }
-                    timeout = IntPtr.Size == 8 ? (IntPtr)0xFFFFFFFFL : (IntPtr)(-1);
+                    // A second at a time, not INFINITE: Mono's Environment.Exit waits for a thread
+                    // that stays inside a native call.
+                    timeout = (IntPtr)1000;
                 }
             }
             catch (PCSCException e)

@@ -42,8 +42,6 @@ int main(int argc, char **argv)
         }
         usleep(100000);
     }
-    printf("card inserted\n");
-    fflush(stdout);
     while (io(fd, buf, 2, 0) == 0)
     {
         int len = buf[0] << 8 | buf[1];

@@ -176,7 +176,7 @@ namespace SigningServer
                 case "GetWorkstepInformation_v2":
                     return Info(w);
                 case "AuthenticateForWorkstep_v1":
-                    if (arg("authenticationProvider") != "Pin" || w.Code == null || arg("authenticationCode") != w.Code)
+                    if (arg("authenticationProvider") != "Pin" || string.IsNullOrEmpty(w.Code) || arg("authenticationCode") != w.Code)
                         throw new Refused("Authentication failed");
                     w.Authenticated = true;
                     return Info(w);
@@ -243,7 +243,7 @@ namespace SigningServer
             return new ClientWorkstepInformation
             {
                 WorkstepStatus = w.WorkstepStatus,
-                AuthenticationNecessary = w.Code != null && !w.Authenticated,
+                AuthenticationNecessary = !string.IsNullOrEmpty(w.Code) && !w.Authenticated,
                 SignatureTemplate = w.SignatureTemplate,
                 WorkstepPolicy = w.WorkstepPolicy
             }.ToXElement();
@@ -255,7 +255,7 @@ namespace SigningServer
                 throw new Refused("Workstep already finished");
             if (w.LockedByOtherUser)
                 throw new Refused("Workstep is locked by another user");
-            if (w.Code != null && !w.Authenticated)
+            if (!string.IsNullOrEmpty(w.Code) && !w.Authenticated)
                 throw new Refused("Authentication necessary");
         }
 
