@@ -30,6 +30,7 @@ namespace TeldaBex.Tests
         public CardTests(SigningServerFixture server)
         {
             this.server = server;
+            Directory.CreateDirectory(Path.GetDirectoryName(log));
         }
 
         string Log()
