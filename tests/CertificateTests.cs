@@ -44,34 +44,28 @@ namespace TeldaBex.Tests
                     Ws("padonly", one, allowed: "Signature"), Ws("locked", one, locked: true), Ws("show", one, show: "CN=TeldaBex Good")
                 }
             };
-            File.WriteAllText(Path.Combine(Dir, "data.json"), JsonConvert.SerializeObject(data));
+            var root = StartServer(Dir, data, out server);
+            Url = root + "ssp/WorkstepController.Process.asmx";
+            ESigUrl = root + "esig/";
+            LogUrl = root + "log/jsnlog";
+        }
+
+        /// <summary>
+        /// Starts the signing server stand-in on a free port with the data in dir, and returns its
+        /// root URL once it listens.
+        /// </summary>
+        public static string StartServer(string dir, object data, out Process server)
+        {
+            File.WriteAllText(Path.Combine(dir, "data.json"), JsonConvert.SerializeObject(data));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var root = $"http://localhost:{port}/";
-            Url = root + "ssp/WorkstepController.Process.asmx";
-            ESigUrl = root + "esig/";
-            LogUrl = root + "log/jsnlog";
-            server = Process.Start(new ProcessStartInfo("mono", $"SigningServer.exe {port} \"{Dir}/data.json\" \"{Dir}/out\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
-            });
-            server.BeginOutputReadLine();
-            for (var i = 0; ; i++)
-            {
-                try
-                {
-                    new WebClient().DownloadString(ESigUrl + "signing/worksteps/ok/code");
-                    return;
-                }
-                catch (WebException) when (i < 50)
-                {
-                    Thread.Sleep(200);
-                }
-            }
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SigningServer.exe");
+            server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{dir}/data.json\" \"{dir}/out\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            server.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            return $"http://localhost:{port}/";
         }
 
         static object Ws(string id, string[] batches, string allowed = "Digital_X509", string code = null, bool finished = false,

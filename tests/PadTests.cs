@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
@@ -39,17 +37,9 @@ namespace TeldaBex.Tests
                 W("bio", code: "1234"), W("keep", "SignatureImage"), W("done", finished: true), W("applied", applied: 1),
                 W("two", fields: 2), W("x509", "Digital_X509"), W("plain", null)
             };
-            File.WriteAllText(Path.Combine(Dir, "data.json"), JsonConvert.SerializeObject(new { Worksteps = worksteps }));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = $"http://localhost:{port}/ssp/WorkstepController.Process.asmx";
-            ESigUrl = $"http://localhost:{port}/esig/";
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SigningServer.exe");
-            server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{Dir}/data.json\" \"{Dir}/out\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();
-            server.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            var root = SigningServerFixture.StartServer(Dir, new { Worksteps = worksteps }, out server);
+            Url = root + "ssp/WorkstepController.Process.asmx";
+            ESigUrl = root + "esig/";
         }
 
         static object W(string id, string allowed = "Signature", int fields = 1, string code = null, bool finished = false, int applied = 0) => new
