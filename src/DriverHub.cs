@@ -115,11 +115,14 @@ namespace TeldaBex
 
         public bool InUse()
         {
-            if (currentId is null)
+            lock (signLock)
             {
-                currentId = Context.ConnectionId;
+                if (currentId is null)
+                {
+                    currentId = Context.ConnectionId;
+                }
+                return currentId != Context.ConnectionId;
             }
-            return currentId != Context.ConnectionId;
         }
 
         public string StartSigning(string workstepId, string url)
@@ -325,7 +328,7 @@ namespace TeldaBex
                         }
                     }
                     handler.Sign();
-                    Clients.Caller.SigningResult(0, "OK");
+                    Clients.Client(connId).SigningResult(0, "OK");
                 }
                 catch (TeldaBexException te)
                 {
@@ -527,8 +530,12 @@ namespace TeldaBex
             {
                 Log.Info("Old connection!");
             }
-            SeverLog.JSNLogTarget.Url = "";
-            SeverLog.JSNLogTarget.WorkstepId = "";
+            // An old connection leaves the current session's log parameters alone.
+            if (currentId == null)
+            {
+                SeverLog.JSNLogTarget.Url = "";
+                SeverLog.JSNLogTarget.WorkstepId = "";
+            }
             return base.OnDisconnected(stopCalled);
         }
 

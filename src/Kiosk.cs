@@ -50,7 +50,7 @@ namespace TeldaBex
             Sdk = new KioskSdk();
             Sdk.Error += (sender, ex) => Error?.Invoke(sender, ex);
             Sdk.Event += sdk_Event;
-            Sdk.Reconnect += Reconnect;
+            Sdk.Reconnect += sender => Reconnect?.Invoke(sender);
         }
 
         private static bool IsKioskSdkRunning()

@@ -117,6 +117,7 @@ namespace TeldaBex
                 processes.AddRange(Process.GetProcessesByName("SIGNificant Kiosk SDK"));
                 if (startOnly && processes.Any())
                 {
+                    processes.ForEach(x => x.Dispose());
                     return;
                 }
             }
@@ -133,6 +134,9 @@ namespace TeldaBex
                 } catch (Exception e)
                 {
                     throw new TeldaBexException(23, string.Format("Unable to terminate process '{0}'", process.Id), e);
+                } finally
+                {
+                    process.Dispose();
                 }
             }
 
@@ -169,7 +173,7 @@ namespace TeldaBex
                 xmlDoc.Load(configPath);
 
                 XmlNode node = xmlDoc.SelectSingleNode("//SignScreenIndex");
-                return node.InnerText;
+                return node?.InnerText;
             }
             return null;
         }

@@ -92,13 +92,12 @@ namespace TeldaBex
         }
         private static xyzmo.Sdk.Biometric.Signature.Devices.Detector.DetectedDevice DetectDeviceBrarerix()
         {
-            // The filter accepts every device path. The first path matching any well-known device
-            // is returned, not only Wacom ones, and Connect then rejects identifiers that are not
-            // Wacom types.
+            // The filter accepts every device path. The first path matching a well-known Wacom
+            // device is returned.
             foreach (HidConnectionSettings connectionSettings in xyzmo.Sdk.Utilities.Native.SetupApi.FindDevicePathsForConnectedDevices(s => true))
             {
                 var wellKnownDevice = xyzmo.Sdk.Biometric.Signature.Devices.Detector.WellKnownDevices.FindMatchingDevice(connectionSettings.HidPath);
-                if (wellKnownDevice != null)
+                if (wellKnownDevice != null && wellKnownDevice.UniqueDeviceTypeIdentifier.StartsWith("Wacom_"))
                     return new xyzmo.Sdk.Biometric.Signature.Devices.Detector.DetectedDevice(connectionSettings, wellKnownDevice);
             }
             return null;
@@ -229,8 +228,8 @@ namespace TeldaBex
         public static void ShowWelcome()
         {
             // Loads a new bitmap from disk on each call. A missing idle.png throws here.
-            var image = new Bitmap(Path.Combine(ResourceDir, "idle.png"));
-            wacomSignPad.PerformShowInformation(image);
+            using (var image = new Bitmap(Path.Combine(ResourceDir, "idle.png")))
+                wacomSignPad.PerformShowInformation(image);
         }
 
         /// <summary>
@@ -351,6 +350,8 @@ namespace TeldaBex
                 // Polls every 50 ms.
                 while (!abortThread && !cancelled && !accepted)
                     System.Threading.Thread.Sleep(50);
+                signingBackgroundImage.Dispose();
+                str.Dispose();
 
                 // Cancel returns normally. The caller tells it apart from Accept by whether a
                 // signature was captured.
@@ -384,7 +385,7 @@ namespace TeldaBex
 
             // The rendered rectangle keeps the signature's aspect ratio inside size, so one side
             // can come out smaller than requested.
-            var renderedArea = wacomSignPad.GetMaximumRectangleInAreaWithCorrectAspectRatio(0, size);
+            var renderedArea = wacomSignPad.GetMaximumRectangleInAreaWithCorrectAspectRatio(index, size);
             // Alpha 0 gives a transparent background behind the blue strokes.
             Color colorBackground = Color.FromArgb(0, Color.White);
             return wacomSignPad.RenderCapturedSignatureOnly(index, renderedArea.Size, 2, PressureMode.AutomaticSpeedsPressure, RenderQuality.High, Color.Blue, colorBackground);

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using TeldaBex.SignatureHandlers.DigitalSignature;
 using TeldaBex.SSP;
 using Xunit;
 
@@ -198,6 +199,20 @@ namespace TeldaBex.Tests
         }
 
         [Fact]
+        public void LongStampLineIsMeasuredWholeAsItIsDrawn()
+        {
+            var subject = string.Join(", ", Enumerable.Range(1, 12).Select(i => "OU=TeldaBex Signing Unit " + i));
+            var lines = new List<KeyValue> { new KeyValue("Podpisnik:", subject) };
+            using (var image = DigitalSignatureHandler.GenerateImage(null, lines, 12, 200, 50, 300, false))
+            using (var graphics = Graphics.FromHwnd(IntPtr.Zero))
+            using (var font = new Font("Arial", 50, GraphicsUnit.Pixel))
+            {
+                var unwrapped = graphics.MeasureString(" " + subject, font, PointF.Empty, StringFormat.GenericTypographic).Width;
+                Assert.True(image.Width >= (int)unwrapped, image.Width + " < " + unwrapped);
+            }
+        }
+
+        [Fact]
         public void SignWithCertAuthSignsEveryFieldAndFinishes()
         {
             var result = Sign(hub =>
@@ -225,7 +240,7 @@ namespace TeldaBex.Tests
         [InlineData("batches", null, DriverReturnStatus.ERROR_MULTIPLE_BATCHES, "Multiple batchIds not supported!")]
         [InlineData("nobatch", null, DriverReturnStatus.ERROR_BATCH_REQUIRED, "Multiple signatures allowed only for batch signing!")]
         [InlineData("padonly", null, DriverReturnStatus.ERROR_SIGNATURE_TYPE, "Not all signature in batch allow local certificate signature!")]
-        [InlineData("locked", null, BrarerixErrorCodes.WRK_CHECKING_CODE, "Unable to check workstep code!")]
+        [InlineData("locked", null, BrarerixErrorCodes.WRK_LOCKED_BY_OTHER_USER, "Workstep locked is locked by another user")]
         public void SignWithCertAuthRefuses(string workstep, string language, int code, string message)
         {
             var cert = workstep == "revoked" ? server.Revoked : server.Good;

@@ -86,10 +86,15 @@ namespace TeldaBex.Tests
         static string Hash(string code) => Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(code)));
 
         [Fact]
-        public void ScreensAndNoKiosk()
+        public void ScreensReconnectAndNoKiosk()
         {
+            var reconnected = new ManualResetEventSlim();
+            xyzmo.Sdk.Kiosk.KioskSdk.KioskReconnectHandler onReconnect = sender => reconnected.Set();
+            Kiosk.Current.Reconnect += onReconnect;
             StartKiosk();
             Assert.Equal("OK", Call("KioskViewOn"));
+            Kiosk.Current.Reconnect -= onReconnect;
+            Assert.True(reconnected.Wait(5000));
             Expect("SetShowAssistant True");
             Assert.Equal("OK", Call("KioskViewOff"));
             Expect("SetShowAssistant False");
@@ -200,6 +205,28 @@ namespace TeldaBex.Tests
                 Assert.NotEqual(old, started);
                 KioskUtil.RestartKiosk(true);
                 Assert.Equal(started, Assert.Single(Running()).Id);
+            }
+        }
+
+        [Fact]
+        public void RestartRefusedWithoutSignScreenIndex()
+        {
+            var path = Properties.Settings.Default.KioskPath;
+            var dir = Path.Combine(Path.GetTempPath(), "teldabex-kiosk-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "config"));
+            File.WriteAllText(Path.Combine(dir, "SIGNificant Kiosk SDK.exe"), "");
+            File.WriteAllText(Path.Combine(dir, "config", "_global.xml"), "<Settings><Other>1</Other></Settings>");
+            // As build.sh does for the kiosk stand-in: Mono keeps the backslash of "config\_global.xml".
+            Process.Start("ln", $"-s config/_global.xml \"{dir}/config\\_global.xml\"").WaitForExit();
+            try
+            {
+                Properties.Settings.Default["KioskPath"] = Path.Combine(dir, "SIGNificant Kiosk SDK.exe");
+                Assert.Equal(28, Assert.Throws<TeldaBexException>(() => KioskUtil.RestartKiosk(false)).Code);
+            }
+            finally
+            {
+                Properties.Settings.Default["KioskPath"] = path;
+                Directory.Delete(dir, true);
             }
         }
 

@@ -53,6 +53,22 @@ namespace TeldaBex.Tests
         }
 
         [Fact]
+        public void HubAnswersOnlyAllowedOriginsAndNoJsonp()
+        {
+            var negotiate = fixture.HubUrl + "/signalr/negotiate?clientProtocol=1.5&connectionData=%5B%7B%22name%22%3A%22driverhub%22%7D%5D";
+            string AllowedOrigin(string origin)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, negotiate);
+                request.Headers.Add("Origin", origin);
+                var response = Http.SendAsync(request).Result;
+                return response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null;
+            }
+            Assert.Equal("http://localhost:8100", AllowedOrigin("http://localhost:8100"));
+            Assert.Null(AllowedOrigin("http://localhost:8101"));
+            Assert.False(Http.GetAsync(negotiate + "&callback=page").Result.IsSuccessStatusCode);
+        }
+
+        [Fact]
         public void SecondContextTakesNextBrokerChannelAndTrayMenuWorks()
         {
             var context = new CustomApplicationContext("tray-test");

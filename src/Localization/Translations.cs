@@ -68,7 +68,7 @@ namespace TeldaBex.Localization
             var result = loadedTranslations.GetValue(key, languageCode);
             if (result == null)
             {
-                result = loadedTranslations.GetValue(key, translations.DefaultLanguage);
+                result = loadedTranslations.GetValue(key, loadedTranslations.DefaultLanguage);
             }
             return result ?? key;
         }

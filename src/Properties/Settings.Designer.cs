@@ -93,5 +93,14 @@ namespace TeldaBex.Properties {
                 return ((int)(this["ServerLogBatchSize"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string AllowedOrigins {
+            get {
+                return ((string)(this["AllowedOrigins"]));
+            }
+        }
     }
 }

@@ -64,8 +64,12 @@ namespace TeldaBex.SeverLog
         void SendEvents()
         {
             // At most one batch is sent per tick. An empty queue still posts a request with an
-            // empty "lg" list.
-            var events = EventQueue.Dequeue(Properties.Settings.Default.ServerLogBatchSize);
+            // empty "lg" list. NLog calls Write under SyncRoot, so the queue is taken under it too.
+            IEnumerable<JSNLogEvent> events;
+            lock (SyncRoot)
+            {
+                events = EventQueue.Dequeue(Properties.Settings.Default.ServerLogBatchSize);
+            }
             var r = new JSNLogRequest(events);
             var json = r.ToJson();
             // Blocks the timer thread until the response arrives. The status is ignored, and

@@ -160,10 +160,14 @@ namespace TeldaBex.SignatureHandlers
                     }
                 }
             }
+            catch (TeldaBexException e) when (e.Code == BrarerixErrorCodes.WRK_LOCKED_BY_OTHER_USER || e.Code == BrarerixErrorCodes.WRK_REQUIRED_CODE)
+            {
+                // GetWorkstepCode's own codes reach the caller.
+                throw;
+            }
             catch (Exception e)
             {
-                // Every failure is rethrown as WRK_CHECKING_CODE, including the TeldaBexException
-                // from GetWorkstepCode, whose own code is replaced.
+                // Every other failure is rethrown as WRK_CHECKING_CODE.
                 Log.Error(e, "Unable to check workstep code: " + e.Message);
                 throw new TeldaBexException(BrarerixErrorCodes.WRK_CHECKING_CODE, "Unable to check workstep code!");
             }

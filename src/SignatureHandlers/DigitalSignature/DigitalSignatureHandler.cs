@@ -15,7 +15,6 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
     /// </summary>
     class DigitalSignatureHandler : BaseSignatureHandler
     {
-        const int maxWidth = 1024;
         const double signatureTextSize = 12;
 
         public DigitalSignatureHandler(string workstepId, string thumbprint, string url, string eSigUrl, string language) : base(workstepId, url, eSigUrl)
@@ -72,9 +71,8 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
                         foreach (var line in lines)
                         {
                             // A line is the bold key plus the regular " value". Each part is
-                            // measured with a layout width of maxWidth, so a longer part is
-                            // measured as wrapped and no wider than 1024 px.
-                            var lineWidth = (int)(graphics.MeasureString(line.key, boldFont, maxWidth, StringFormat.GenericTypographic).Width + graphics.MeasureString(" " + line.value, font, maxWidth, StringFormat.GenericTypographic).Width);
+                            // measured unwrapped, as it is drawn on one line.
+                            var lineWidth = (int)(graphics.MeasureString(line.key, boldFont, PointF.Empty, StringFormat.GenericTypographic).Width + graphics.MeasureString(" " + line.value, font, PointF.Empty, StringFormat.GenericTypographic).Width);
                             maxMeasuredWidth = Math.Max(maxMeasuredWidth, lineWidth);
                         }
                     }
@@ -141,6 +139,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
                         // The resolution must stay at dpi, because GetSignaturePreparation divides
                         // by it to get back to points.
                         output.SetResolution(dpi, dpi);
+                        signatureImage.Dispose();
 
                         return output;
                     }
@@ -156,7 +155,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
         private static void DrawString(Graphics g, Brush brush, ref Point point, StringFormat format, string text, Font font)
         {
             g.DrawString(text, font, brush, point, format);
-            int textWidth = (int)g.MeasureString(text, font, maxWidth, format).Width;
+            int textWidth = (int)g.MeasureString(text, font, PointF.Empty, format).Width;
             point.X = point.X + textWidth;
         }
 
@@ -186,12 +185,14 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
             using (var stream = new MemoryStream())
             {
 
-                var signatureImage = GenerateSignatureImage(width, height, scaleToFit);
-                signatureImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                using (var signatureImage = GenerateSignatureImage(width, height, scaleToFit))
+                {
+                    signatureImage.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 
-                var base64 = Convert.ToBase64String(stream.ToArray());
+                    var base64 = Convert.ToBase64String(stream.ToArray());
 
-                return new SignatureImage(base64, signatureImage.Width, signatureImage.Height, signatureImage.HorizontalResolution);
+                    return new SignatureImage(base64, signatureImage.Width, signatureImage.Height, signatureImage.HorizontalResolution);
+                }
             }
 
         }

@@ -156,6 +156,7 @@ namespace TeldaBex.SignatureHandlers.WacomPad
                 WacomDriver.ClearSignatures();
 
                 var sigConfig = GetSignatureConfig(sig, xmlString, image);
+                image.Dispose();
 
                 // Signing must succeed before the workstep is finished. A failure here leaves it
                 // unfinished.
