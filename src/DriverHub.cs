@@ -533,8 +533,8 @@ namespace TeldaBex
             // An old connection leaves the current session's log parameters alone.
             if (currentId == null)
             {
-                SeverLog.JSNLogTarget.Url = "";
-                SeverLog.JSNLogTarget.WorkstepId = "";
+                ServerLog.JSNLogTarget.Url = "";
+                ServerLog.JSNLogTarget.WorkstepId = "";
             }
             return base.OnDisconnected(stopCalled);
         }
@@ -553,11 +553,11 @@ namespace TeldaBex
         {
             if (!String.IsNullOrWhiteSpace(serverUrl))
             {
-                SeverLog.JSNLogTarget.Url = serverUrl;
+                ServerLog.JSNLogTarget.Url = serverUrl;
             }
             if (!String.IsNullOrWhiteSpace(workstepId))
             {
-                SeverLog.JSNLogTarget.WorkstepId = workstepId;
+                ServerLog.JSNLogTarget.WorkstepId = workstepId;
             }
         }
 

@@ -5,9 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
-using TeldaBex.ServerLog;
 
-namespace TeldaBex.SeverLog
+namespace TeldaBex.ServerLog
 {
     /// <summary>
     /// NLog target that queues events and posts them in batches to Url on a timer.
