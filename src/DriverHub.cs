@@ -23,9 +23,9 @@ namespace TeldaBex
         static object signLock = new object();
 
         static string currentId = null;
-        static string inUse = "IN_USE";
+        static string inUseError = "IN_USE";
 
-        static bool Exit = false;
+        static bool ExitPending = false;
         static bool CertSig = false;
 
         static bool inSigning;
@@ -35,7 +35,7 @@ namespace TeldaBex
             get => inSigning;
             set
             {
-                if (value == false && Exit)
+                if (value == false && ExitPending)
                 {
                     ExitDriver();
                 }
@@ -66,7 +66,7 @@ namespace TeldaBex
                 {
                     if (InSigning)
                     {
-                        Exit = true;
+                        ExitPending = true;
                     }
                     else
                     {
@@ -137,7 +137,7 @@ namespace TeldaBex
             string error = null;
             if (InUse())
             {
-                error = inUse;
+                error = inUseError;
             }
             if (string.IsNullOrWhiteSpace(workstepId))
             {
@@ -158,7 +158,7 @@ namespace TeldaBex
             Log.Info("CALL StartAdvertisement");
             if (InUse())
             {
-                string error = inUse;
+                string error = inUseError;
                 Log.Error(error);
                 return error;
             }
@@ -172,7 +172,7 @@ namespace TeldaBex
             Log.Info($"CALL StartCodeInput: {masked}, {maxLength}");
             if (InUse())
             {
-                string error = inUse;
+                string error = inUseError;
                 Log.Error(error);
                 return error;
             }
@@ -186,7 +186,7 @@ namespace TeldaBex
             Log.Info("CALL KioskViewOn");
             if (InUse())
             {
-                string error = inUse;
+                string error = inUseError;
                 Log.Error(error);
                 return error;
             }
@@ -200,7 +200,7 @@ namespace TeldaBex
             Log.Info("CALL KioskViewOff");
             if (InUse())
             {
-                string error = inUse;
+                string error = inUseError;
                 Log.Error(error);
                 return error;
             }
@@ -280,7 +280,7 @@ namespace TeldaBex
             Log.Info("CALL SignWithCert: " + workstepId + ", " + thumbprint + ", " + url, workstepId);
             if (InUse())
             {
-                string error = inUse;
+                string error = inUseError;
                 Log.Error(error, workstepId);
                 return error;
             }
@@ -291,7 +291,7 @@ namespace TeldaBex
                     Log.Error("Signing in progress!", workstepId);
                     return "ERROR: Signing in progress!";
                 }
-                if (Exit)
+                if (ExitPending)
                 {
                     Log.Error("Exit in progress!", workstepId);
                     return "ERROR: Exit in progress!";
@@ -371,7 +371,7 @@ namespace TeldaBex
             Log.Info("CALL SignWithPad: " + workstepId + ", " + url, workstepId);
             if (InUse())
             {
-                string error = inUse;
+                string error = inUseError;
                 Log.Error(error, workstepId);
                 return error;
             }
@@ -382,7 +382,7 @@ namespace TeldaBex
                     Log.Error("Signing in progress!", workstepId);
                     return "ERROR: Signing in progress!";
                 }
-                if (Exit)
+                if (ExitPending)
                 {
                     Log.Error("Exit in progress!", workstepId);
                     return "ERROR: Exit in progress!";
@@ -446,17 +446,17 @@ namespace TeldaBex
         public DetectionResult DetectDevices()
         {
             Log.Trace("CALL DetectDevices");
-            DateTime st1 = DateTime.Now;
+            DateTime kioskStart = DateTime.Now;
             var kioskFound = Kiosk.IsAvailable();
-            DateTime st2 = DateTime.Now;
+            DateTime padStart = DateTime.Now;
             var padFound = WacomDriver.Connect(false);
             if (padFound)
             {
                 padFound = WacomDriver.IsConnected();
             }
-            DateTime st3 = DateTime.Now;
-            Log.Trace($"\tKiosk detection: {(st2 - st1).TotalMilliseconds} ms");
-            Log.Trace($"\tPad detection: {(st3 - st2).TotalMilliseconds} ms");
+            DateTime end = DateTime.Now;
+            Log.Trace($"\tKiosk detection: {(padStart - kioskStart).TotalMilliseconds} ms");
+            Log.Trace($"\tPad detection: {(end - padStart).TotalMilliseconds} ms");
             return new DetectionResult() { KioskFound = kioskFound, PadFound = padFound, InUse = InUse() };
         }
 

@@ -112,7 +112,7 @@ namespace TeldaBex
                 Thumbprint = cert.Thumbprint,
                 Description = cert.FriendlyName,
                 IssuedTo = GetSubjectName(cert),
-                IssuedBy = GetIssuerName2(cert),
+                IssuedBy = GetIssuerName(cert),
                 ValidFrom = cert.NotBefore,
                 ValidTo = cert.NotAfter
             };
@@ -166,7 +166,7 @@ namespace TeldaBex
             return cert.GetNameInfo(X509NameType.SimpleName, false);
         }
 
-        public static string GetIssuerName2(X509Certificate2 cert)
+        public static string GetIssuerName(X509Certificate2 cert)
         {
             return cert.GetNameInfo(X509NameType.SimpleName, true);
         }

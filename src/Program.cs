@@ -205,18 +205,18 @@ namespace TeldaBex
             if (readerNames != null && readerNames.Length > 0)
             {
                 monitor = MonitorFactory.Instance.Create(SCardScope.System);
-                monitor.CardInserted += (Object sender, CardStatusEventArgs args_) =>
+                monitor.CardInserted += (Object sender, CardStatusEventArgs e) =>
                 {
-                    Log.Info("Card inserted: " + args_.ReaderName);
+                    Log.Info("Card inserted: " + e.ReaderName);
                 };
-                monitor.CardRemoved += (Object sender, CardStatusEventArgs args_) =>
+                monitor.CardRemoved += (Object sender, CardStatusEventArgs e) =>
                 {
-                    Log.Info("Card removed: " + args_.ReaderName);
+                    Log.Info("Card removed: " + e.ReaderName);
                     DriverHub.ExitEvent();
                 };
-                monitor.MonitorException += (Object sender, PCSCException args_) =>
+                monitor.MonitorException += (Object sender, PCSCException e) =>
                 {
-                    Log.Info("Monitor exception: " + args_.Message);
+                    Log.Info("Monitor exception: " + e.Message);
                 };
                 monitor.Start(readerNames);
             }

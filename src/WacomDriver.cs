@@ -264,8 +264,8 @@ namespace TeldaBex
 
                 // Button rectangles below are in this image's pixel coordinates. Changing the
                 // image layout means changing them too.
-                var str = File.OpenRead(Path.Combine(ResourceDir, "signWithButtons.png"));
-                Image signingBackgroundImage = new Bitmap(str);
+                var stream = File.OpenRead(Path.Combine(ResourceDir, "signWithButtons.png"));
+                Image signingBackgroundImage = new Bitmap(stream);
 
                 // we need to define our clickable areas on the device in the same ratio and coordinates
                 // as they are defined on our signing background image. then the clickable areas will be aligned
@@ -283,7 +283,7 @@ namespace TeldaBex
                 };
 
                 // attach to AreaClicked event to be notified about a user performing an action with our defined buttons
-                acceptArea.AreaClicked += delegate (object e, ClickableArea g)
+                acceptArea.AreaClicked += delegate (object sender, ClickableArea area)
                 {
                     // as the "accept" button requires signature data, the captured signature
                     // will be finished and stored; we'll still be in signing mode however!
@@ -310,7 +310,7 @@ namespace TeldaBex
                 };
 
                 // attach to AreaClicked event to be notified about a user performing an action with our defined buttons
-                cancelArea.AreaClicked += delegate (object e, ClickableArea g)
+                cancelArea.AreaClicked += delegate (object sender, ClickableArea area)
                 {
                     // as the cancel area does not require signature data we can simply cancel the signing operation
                     wacomSignPad.PerformCancel();
@@ -332,7 +332,7 @@ namespace TeldaBex
                 };
 
                 // attach to AreaClicked event to be notified about a user performing an action with our defined buttons
-                retryArea.AreaClicked += delegate (object e, ClickableArea g)
+                retryArea.AreaClicked += delegate (object sender, ClickableArea area)
                 {
                     // Restarts capture with the same image, areas and binding. No flag changes, so
                     // the wait loop keeps waiting.
@@ -351,7 +351,7 @@ namespace TeldaBex
                 while (!abortThread && !cancelled && !accepted)
                     System.Threading.Thread.Sleep(50);
                 signingBackgroundImage.Dispose();
-                str.Dispose();
+                stream.Dispose();
 
                 // Cancel returns normally. The caller tells it apart from Accept by whether a
                 // signature was captured.

@@ -26,7 +26,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
         public string Thumbprint { get; }        
         public string Language { get; }
 
-        X509Certificate2 cert_;        
+        X509Certificate2 cert;        
 
         /// <summary>
         /// Loaded on first use and then reused. If the lookup returns null, nothing is cached, so
@@ -36,11 +36,11 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
         {
             get
             {
-                if (cert_ == null)
+                if (cert == null)
                 {
-                    cert_ = DriverUtil.GetCertificate(Thumbprint);
+                    cert = DriverUtil.GetCertificate(Thumbprint);
                 }
-                return cert_;
+                return cert;
 
             }
         }
@@ -72,7 +72,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
                         {
                             // A line is the bold key plus the regular " value". Each part is
                             // measured unwrapped, as it is drawn on one line.
-                            var lineWidth = (int)(graphics.MeasureString(line.key, boldFont, PointF.Empty, StringFormat.GenericTypographic).Width + graphics.MeasureString(" " + line.value, font, PointF.Empty, StringFormat.GenericTypographic).Width);
+                            var lineWidth = (int)(graphics.MeasureString(line.Key, boldFont, PointF.Empty, StringFormat.GenericTypographic).Width + graphics.MeasureString(" " + line.Value, font, PointF.Empty, StringFormat.GenericTypographic).Width);
                             maxMeasuredWidth = Math.Max(maxMeasuredWidth, lineWidth);
                         }
                     }
@@ -111,8 +111,8 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
                         foreach (var line in lines)
                         {
                             Point point = new Point(0, (int)pos);
-                            DrawString(graphics, Brushes.Black, ref point, StringFormat.GenericTypographic, line.key, boldFont);
-                            DrawString(graphics, Brushes.Black, ref point, StringFormat.GenericTypographic, " " + line.value, font);
+                            DrawString(graphics, Brushes.Black, ref point, StringFormat.GenericTypographic, line.Key, boldFont);
+                            DrawString(graphics, Brushes.Black, ref point, StringFormat.GenericTypographic, " " + line.Value, font);
 
                             pos += (font.Height);
                         }
@@ -161,7 +161,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
 
         private Bitmap GenerateSignatureImage(float width, float height, bool scaleToFit = true)
         {
-            var issuerName = DriverUtil.GetIssuerName2(Cert);
+            var issuerName = DriverUtil.GetIssuerName(Cert);
             var subjectName = DriverUtil.GetSubjectName(Cert);
 
             var lines = new List<KeyValue>()
@@ -331,13 +331,13 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
     /// </summary>
     public class KeyValue
     {
-        public string key { get; set; }
-        public string value { get; set; }
+        public string Key { get; set; }
+        public string Value { get; set; }
 
         public KeyValue(string key, string value)
         {
-            this.key = key;
-            this.value = value;
+            Key = key;
+            Value = value;
         }
     }
 }

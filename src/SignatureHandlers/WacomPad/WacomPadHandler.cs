@@ -124,7 +124,7 @@ namespace TeldaBex.SignatureHandlers.WacomPad
 
             XmlDocument doc = new XmlDocument();
             doc.Load(new StringReader(hashData));
-            string hashString = doc.GetElementsByTagName("hashAlgorithmIdentifier")[0].InnerText;
+            string hashAlgorithmIdentifier = doc.GetElementsByTagName("hashAlgorithmIdentifier")[0].InnerText;
             string hash = doc.GetElementsByTagName("hash")[0].InnerText;
             string offset = doc.GetElementsByTagName("offset")[0].InnerText;
             string length = doc.GetElementsByTagName("length")[0].InnerText;
@@ -134,7 +134,7 @@ namespace TeldaBex.SignatureHandlers.WacomPad
 
             // The identifier must match a DigestAlgorithms name exactly, otherwise Enum.Parse
             // throws.
-            var hashAlgorithm = (Digest.DigestAlgorithms)Enum.Parse(typeof(Digest.DigestAlgorithms), hashString);
+            var hashAlgorithm = (Digest.DigestAlgorithms)Enum.Parse(typeof(Digest.DigestAlgorithms), hashAlgorithmIdentifier);
             HashBinding binding = HashBinding.FromHash(Convert.FromBase64String(hash), hashAlgorithm, offsetL, lengthL);
 
             if (!WacomDriver.Connect(true))
