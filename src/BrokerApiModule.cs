@@ -60,7 +60,7 @@ namespace TeldaBex
         /// </summary>
         public static bool IsInActiveUserSession()
         {
-            uint activeSessionId = BrokerUtil.WTSGetActiveConsoleSessionId();
+            uint activeSessionId = WTSGetActiveConsoleSessionId();
             uint currentSessionId = (uint)Process.GetCurrentProcess().SessionId;
             return activeSessionId == currentSessionId;
         }

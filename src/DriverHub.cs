@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Microsoft.AspNet.SignalR;
 using TeldaBex.Properties;
 
-using Kiosk = TeldaBex.Kiosk;
 using DigitalSignatureHandler = TeldaBex.SignatureHandlers.DigitalSignature.DigitalSignatureHandler;
 using WacomPadHandler = TeldaBex.SignatureHandlers.WacomPad.WacomPadHandler;
 using CertificateResult = TeldaBex.SignatureHandlers.DigitalSignature.CertificateResult;
@@ -158,9 +157,8 @@ namespace TeldaBex
             Log.Info("CALL StartAdvertisement");
             if (InUse())
             {
-                string error = inUseError;
-                Log.Error(error);
-                return error;
+                Log.Error(inUseError);
+                return inUseError;
             }
             var result = Kiosk.StartAdvertisement();
             Log.Info(result);
@@ -172,9 +170,8 @@ namespace TeldaBex
             Log.Info($"CALL StartCodeInput: {masked}, {maxLength}");
             if (InUse())
             {
-                string error = inUseError;
-                Log.Error(error);
-                return error;
+                Log.Error(inUseError);
+                return inUseError;
             }
             var result = Kiosk.StartCodeInput(masked, maxLength);
             Log.Info(result);
@@ -186,9 +183,8 @@ namespace TeldaBex
             Log.Info("CALL KioskViewOn");
             if (InUse())
             {
-                string error = inUseError;
-                Log.Error(error);
-                return error;
+                Log.Error(inUseError);
+                return inUseError;
             }
             var result = Kiosk.KioskViewOn();
             Log.Info(result);
@@ -200,9 +196,8 @@ namespace TeldaBex
             Log.Info("CALL KioskViewOff");
             if (InUse())
             {
-                string error = inUseError;
-                Log.Error(error);
-                return error;
+                Log.Error(inUseError);
+                return inUseError;
             }
             var result = Kiosk.KioskViewOff();
             Log.Info(result);
@@ -237,7 +232,7 @@ namespace TeldaBex
 
         public List<CertificateInfo> GetCertificates(string eSigUrl, string workstepId)
         {
-            Log.Info($"CALL GetCertificates", workstepId);
+            Log.Info("CALL GetCertificates", workstepId);
             try
             {
                 return DriverUtil.SigningCertificates(eSigUrl, workstepId);
@@ -260,8 +255,7 @@ namespace TeldaBex
             try
             {
                 var handler = new DigitalSignatureHandler(null, thumbprint, null, null, language);
-                var image = handler.GetSignatureImage();
-                return image;
+                return handler.GetSignatureImage();
             }
             catch (Exception e)
             {
@@ -280,9 +274,8 @@ namespace TeldaBex
             Log.Info("CALL SignWithCert: " + workstepId + ", " + thumbprint + ", " + url, workstepId);
             if (InUse())
             {
-                string error = inUseError;
-                Log.Error(error, workstepId);
-                return error;
+                Log.Error(inUseError, workstepId);
+                return inUseError;
             }
             lock (signLock)
             {
@@ -371,9 +364,8 @@ namespace TeldaBex
             Log.Info("CALL SignWithPad: " + workstepId + ", " + url, workstepId);
             if (InUse())
             {
-                string error = inUseError;
-                Log.Error(error, workstepId);
-                return error;
+                Log.Error(inUseError, workstepId);
+                return inUseError;
             }
             lock (signLock)
             {
@@ -472,7 +464,7 @@ namespace TeldaBex
             return $"Shutdown in {delay} seconds.";
         }
 
-        public override System.Threading.Tasks.Task OnConnected()
+        public override Task OnConnected()
         {
             Log.Info("OnConnected: " + Context.ConnectionId);
             if (Settings.Default.RestartKiosk)
@@ -512,13 +504,13 @@ namespace TeldaBex
             });
         }
 
-        public override System.Threading.Tasks.Task OnReconnected()
+        public override Task OnReconnected()
         {
             Log.Info("OnReconnected: " + Context.ConnectionId);
             return base.OnReconnected();
         }
 
-        public override System.Threading.Tasks.Task OnDisconnected(bool stopCalled)
+        public override Task OnDisconnected(bool stopCalled)
         {
             Log.Info("OnDisconnected: " + Context.ConnectionId);
             if (currentId == Context.ConnectionId)

@@ -255,12 +255,11 @@ namespace TeldaBex
                 {
                     new Thread(() =>
                     {
-                        var mode = OpenWorkstepMode.Normal;
                         try
                         {
                             Sdk.WorkstepOpen(
                                 workstepId,
-                                mode,
+                                OpenWorkstepMode.Normal,
                                 new KioskPage(1, 1),
                                 PageWidth,
                                 1.5,
@@ -299,21 +298,6 @@ namespace TeldaBex
                     var resources = Path.Combine(DriverUtil.BaseDir, "Resources");
                     value = "";
 
-                    var fontSize = 0;
-
-                    // Buttons
-                    var buttonSize = 0;
-                    var topRowY = 0;
-                    var secondRowY = 0;
-                    var thirdRowY = 0;
-                    var fourthRowY = 0;
-                    var firstColumnX = 0;
-                    var secondColumnX = 0;
-                    var thirdColumnX = 0;
-                    var codeX = 0;
-                    var codeY = 0;
-                    var buttonGap = 0;
-
                     var keyboardWidth = 570;
                     var keyboardHeight = 950;
                     var scale = 1.0;
@@ -327,24 +311,25 @@ namespace TeldaBex
                         keyboardHeight = (int)Math.Floor(keyboardHeight * scale);
                     }
 
-                    buttonSize = keyboardHeight / 6;
-                    buttonGap = buttonSize / 3;
+                    // Buttons
+                    var buttonSize = keyboardHeight / 6;
+                    var buttonGap = buttonSize / 3;
 
-                    fontSize = (int)Math.Round(buttonSize - 64 * scale);
+                    var fontSize = (int)Math.Round(buttonSize - 64 * scale);
 
-                    topRowY = (display.Height - keyboardHeight) / 2 + buttonSize;
-                    secondRowY = (display.Height - keyboardHeight) / 2 + 2 * buttonSize + buttonGap;
-                    thirdRowY = (display.Height - keyboardHeight) / 2 + 3 * buttonSize + 2 * buttonGap;
-                    fourthRowY = (display.Height - keyboardHeight) / 2 + 4 * buttonSize + 3 * buttonGap;
+                    var topRowY = (display.Height - keyboardHeight) / 2 + buttonSize;
+                    var secondRowY = (display.Height - keyboardHeight) / 2 + 2 * buttonSize + buttonGap;
+                    var thirdRowY = (display.Height - keyboardHeight) / 2 + 3 * buttonSize + 2 * buttonGap;
+                    var fourthRowY = (display.Height - keyboardHeight) / 2 + 4 * buttonSize + 3 * buttonGap;
 
-                    firstColumnX = (display.Width - keyboardWidth) / 2;
-                    secondColumnX = (display.Width - keyboardWidth) / 2 + buttonSize + buttonGap;
-                    thirdColumnX = (display.Width - keyboardWidth) / 2 + 2 * buttonSize + 2 * buttonGap;
+                    var firstColumnX = (display.Width - keyboardWidth) / 2;
+                    var secondColumnX = (display.Width - keyboardWidth) / 2 + buttonSize + buttonGap;
+                    var thirdColumnX = (display.Width - keyboardWidth) / 2 + 2 * buttonSize + 2 * buttonGap;
 
-                    codeX = (display.Width - keyboardWidth) / 2;
-                    codeY = (display.Height - keyboardHeight) / 2;
+                    var codeX = (display.Width - keyboardWidth) / 2;
+                    var codeY = (display.Height - keyboardHeight) / 2;
 
-                    var template = File.ReadAllText(Path.Combine(resources, "keyboard-universal.xml"))
+                    templateXml = File.ReadAllText(Path.Combine(resources, "keyboard-universal.xml"))
                         .Replace("###back-arrow###", Path.Combine(resources, "arrow-150.png"))
                         .Replace("###checkmark-ok###", Path.Combine(resources, "check-mark-150.png"))
                         .Replace("###font-size###", fontSize.ToString())
@@ -360,8 +345,6 @@ namespace TeldaBex
                         .Replace("###secondRowY###", secondRowY.ToString())
                         .Replace("###thirdRowY###", thirdRowY.ToString())
                         .Replace("###fourthRowY###", fourthRowY.ToString());
-
-                    templateXml = template;
 
                     Sdk.CustomFormScreenShow(
                         templateXml.Replace("###txt###", value)

@@ -141,7 +141,7 @@ namespace TeldaBex
             }
 
             string path = Properties.Settings.Default.KioskPath;
-           if (File.Exists(path))
+            if (File.Exists(path))
             {
                 if (!CheckWinTab())
                 {

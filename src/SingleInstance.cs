@@ -12,8 +12,7 @@ namespace TeldaBex
 
         public static bool Start()
         {
-            string mutexName = String.Format("Local\\{0}", "TeldaBexMutex");
-            mutex = new Mutex(false, mutexName);
+            mutex = new Mutex(false, "Local\\TeldaBexMutex");
             try
             {
                 return mutex.WaitOne(10);
@@ -63,8 +62,7 @@ namespace TeldaBex
                 try
                 {
                     var fileVersionProcess = process.MainModule.FileVersionInfo;
-                    var isNewer = IsNewer(fileVersionCurrent, fileVersionProcess);
-                    if (isNewer)
+                    if (IsNewer(fileVersionCurrent, fileVersionProcess))
                     {
                         process.Kill();
                     }

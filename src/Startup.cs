@@ -21,7 +21,7 @@ namespace TeldaBex
                 policy.Origins.Add(origin);
             }
             app.UseCors(new CorsOptions { PolicyProvider = new CorsPolicyProvider { PolicyResolver = request => Task.FromResult(policy) } });
-            var map = app.MapSignalR(new Microsoft.AspNet.SignalR.HubConfiguration
+            app.MapSignalR(new HubConfiguration
             {
                 EnableJSONP = false,
                 EnableDetailedErrors = false,

@@ -85,10 +85,8 @@ namespace TeldaBex
 
         private static xyzmo.Sdk.Biometric.Signature.Devices.Detector.DetectedDevice DetectDeviceNamirial()
         {
-            var detectedDevice = xyzmo.Sdk.Biometric.Signature.Devices.Detector.DeviceDetector.DetectWellKnownHidDevices()
+            return xyzmo.Sdk.Biometric.Signature.Devices.Detector.DeviceDetector.DetectWellKnownHidDevices()
                 .FirstOrDefault(x => x.WellKnownDevice.UniqueDeviceTypeIdentifier.StartsWith("Wacom_"));
-
-            return detectedDevice;
         }
         private static xyzmo.Sdk.Biometric.Signature.Devices.Detector.DetectedDevice DetectDeviceBrarerix()
         {
@@ -380,7 +378,7 @@ namespace TeldaBex
         /// </summary>
         public static bool AnySignatures => wacomSignPad.GetCapturedSignaturesCount() > 0;
 
-        public static Bitmap GetSignatureImage(int index, System.Drawing.Size size)
+        public static Bitmap GetSignatureImage(int index, Size size)
         {
 
             // The rendered rectangle keeps the signature's aspect ratio inside size, so one side

@@ -23,8 +23,8 @@ namespace TeldaBex.Localization
             {
                 if (translations == null)
                 {
-                    var file = System.IO.File.ReadAllText(Path.Combine(DriverUtil.BaseDir, "lang.json"));
-                    translations = Newtonsoft.Json.JsonConvert.DeserializeObject<Translations>(file);
+                    var json = File.ReadAllText(Path.Combine(DriverUtil.BaseDir, "lang.json"));
+                    translations = Newtonsoft.Json.JsonConvert.DeserializeObject<Translations>(json);
                 }
 
                 return translations;

@@ -100,34 +100,28 @@ namespace TeldaBex.SSP
 
         public ClientWorkstepInformation FinalizeSignature(string workstepId, byte[] signature, TransactionInformation transactionInfo)
         {
-            var fsc = new FinalizeSignatureConfiguration();
-            fsc.DocumentSignature = signature;
             var tr = transactionInfo.ToXml();
-            var sig = fsc.ToXml();
-            var result = new ClientWorkstepInformation(GetOkInfo(ProcessProxy.FinalizeSignWorkstepDocument_v2(workstepId, sig, tr)));
-            return result;
+            var sig = new FinalizeSignatureConfiguration { DocumentSignature = signature }.ToXml();
+            return new ClientWorkstepInformation(GetOkInfo(ProcessProxy.FinalizeSignWorkstepDocument_v2(workstepId, sig, tr)));
         }
 
         public ClientWorkstepInformation FinishWorkstep(string workstepId, TransactionInformation transactionInfo)
         {
             var tr = transactionInfo.ToXml();
-            var result = new ClientWorkstepInformation(GetOkInfo(ProcessProxy.FinishWorkstep_v2(workstepId, tr)));
-            return result;
+            return new ClientWorkstepInformation(GetOkInfo(ProcessProxy.FinishWorkstep_v2(workstepId, tr)));
         }
 
         public ClientWorkstepInformation GetWorkstepInfo(string workstepId, TransactionInformation transactionInfo)
         {
             var tr = transactionInfo.ToXml();
-            var result = new ClientWorkstepInformation(GetOkInfo(ProcessProxy.GetWorkstepInformation_v2(workstepId, tr)));
-            return result;
+            return new ClientWorkstepInformation(GetOkInfo(ProcessProxy.GetWorkstepInformation_v2(workstepId, tr)));
         }
 
         public ClientWorkstepInformation SignWorkstepDocument(string workstepId, Signature signatureConfig, TransactionInformation transactionInfo)
         {
             var tr = transactionInfo.ToXml();
             var sig = signatureConfig.ToXml();
-            var result = new ClientWorkstepInformation(GetOkInfo(ProcessProxy.SignWorkstepDocument_v2(workstepId, sig, tr)));
-            return result;
+            return new ClientWorkstepInformation(GetOkInfo(ProcessProxy.SignWorkstepDocument_v2(workstepId, sig, tr)));
         }
 
         /// <summary>
@@ -144,8 +138,7 @@ namespace TeldaBex.SSP
         public ClientWorkstepInformation AuthenticateWorkstep(string workstepId, string provider, string code, TransactionInformation transactionInfo)
         {
             var tr = transactionInfo.ToXml();
-            var result = new ClientWorkstepInformation(GetOkInfo(ProcessProxy.AuthenticateForWorkstep_v1(workstepId, provider, code, tr)));
-            return result;
+            return new ClientWorkstepInformation(GetOkInfo(ProcessProxy.AuthenticateForWorkstep_v1(workstepId, provider, code, tr)));
         }
     }
 }

@@ -69,8 +69,7 @@ namespace TeldaBex.ServerLog
             {
                 events = EventQueue.Dequeue(Properties.Settings.Default.ServerLogBatchSize);
             }
-            var r = new JSNLogRequest(events);
-            var json = r.ToJson();
+            var json = new JSNLogRequest(events).ToJson();
             // Blocks the timer thread until the response arrives. The status is ignored, and
             // dequeued events are not put back.
             _ = Client.PostAsync(Url, new StringContent(json, Encoding.UTF8, "application/json")).Result;
@@ -112,10 +111,8 @@ namespace TeldaBex.ServerLog
             if (logEvent.Parameters != null && logEvent.Parameters.Length > 0) {
                 message.WorkstepId = (logEvent.Parameters[0] ?? "").ToString();
             }
-           
-            var evt = new JSNLogEvent(message, LevelFromLogLevel[logEvent.Level]);
 
-            EventQueue.Enqueue(evt);
+            EventQueue.Enqueue(new JSNLogEvent(message, LevelFromLogLevel[logEvent.Level]));
         }
     }
 

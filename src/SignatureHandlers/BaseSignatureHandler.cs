@@ -9,7 +9,7 @@ using xyzmo.WorkstepController.Types;
 namespace TeldaBex.SignatureHandlers
 {
     /// <summary>
-    /// Base handler class containg methods thath all handlers require:
+    /// Base handler class containing the methods that all handlers require.
     /// </summary>
     internal abstract class BaseSignatureHandler
     {
@@ -121,8 +121,7 @@ namespace TeldaBex.SignatureHandlers
                 return response.Content.Replace("\"", "");
             else if (response.StatusCode == HttpStatusCode.BadRequest)
             {
-                string x = response.Content;
-                throw new TeldaBexException(BrarerixErrorCodes.WRK_LOCKED_BY_OTHER_USER, x);
+                throw new TeldaBexException(BrarerixErrorCodes.WRK_LOCKED_BY_OTHER_USER, response.Content);
             }
             else
                 throw new TeldaBexException(BrarerixErrorCodes.WRK_REQUIRED_CODE, "GetWorkstepCode: " + (response.ErrorMessage ?? response.StatusDescription));

@@ -15,7 +15,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
     /// </summary>
     class DigitalSignatureHandler : BaseSignatureHandler
     {
-        const double signatureTextSize = 12;
+        const float signatureTextSize = 12;
 
         public DigitalSignatureHandler(string workstepId, string thumbprint, string url, string eSigUrl, string language) : base(workstepId, url, eSigUrl)
         {
@@ -88,11 +88,10 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
                         signatureWidth = (int)Math.Round(signature.Width / scale);
                         signatureHeight = (int)Math.Round(signature.Height / scale);
                     }
-                    var textSizeWidth = maxMeasuredWidth;                                       
                     var textSizeHeight = signatureHeight + heightContent;
 
                     // The background is fully transparent (alpha 0).
-                    var signatureImage = DriverUtil.NewBitmap(textSizeWidth, textSizeHeight, System.Drawing.Color.FromArgb(0, Color.White));
+                    var signatureImage = DriverUtil.NewBitmap(maxMeasuredWidth, textSizeHeight, Color.FromArgb(0, Color.White));
 
                     signatureImage.SetResolution(dpi, dpi);
 
@@ -114,13 +113,13 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
                             DrawString(graphics, Brushes.Black, ref point, StringFormat.GenericTypographic, line.Key, boldFont);
                             DrawString(graphics, Brushes.Black, ref point, StringFormat.GenericTypographic, " " + line.Value, font);
 
-                            pos += (font.Height);
+                            pos += font.Height;
                         }
                     }
 
                     if (scaleToFit)
                     {
-                        var output = DriverUtil.NewBitmap(widthInPx, heightInPx, System.Drawing.Color.FromArgb(0, Color.White));
+                        var output = DriverUtil.NewBitmap(widthInPx, heightInPx, Color.FromArgb(0, Color.White));
                         using (var graphics = Graphics.FromImage(output))
                         {
 
@@ -173,7 +172,7 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
             };
 
             // Stamp without a handwritten image, rendered at 300 dpi.
-            return GenerateImage(null, lines, (float)signatureTextSize, width, height, 300, scaleToFit);
+            return GenerateImage(null, lines, signatureTextSize, width, height, 300, scaleToFit);
         }
 
         /// <summary>
@@ -246,17 +245,13 @@ namespace TeldaBex.SignatureHandlers.DigitalSignature
             var client = new RestClient(ESigUrl);
             var request = new RestRequest("signing/worksteps/{workstepId}/checkCertificate", Method.POST);
             request.AddUrlSegment("workstepId", WorkstepId);
-            var base64 = Convert.ToBase64String(Cert.RawData);
-
-            var body = new CertificateBody { Base64Cert = base64 };
-            request.AddJsonBody(body);
+            request.AddJsonBody(new CertificateBody { Base64Cert = Convert.ToBase64String(Cert.RawData) });
 
             IRestResponse response = client.Execute(request);
 
             if (response.IsSuccessful)
             {
-                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<CertificateResult>(response.Content);
-                return result;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<CertificateResult>(response.Content);
             }
             else
             {

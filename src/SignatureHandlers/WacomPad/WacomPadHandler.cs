@@ -37,7 +37,7 @@ namespace TeldaBex.SignatureHandlers.WacomPad
 
             using (MemoryStream ms = new MemoryStream())
             {
-                signatureImage.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                signatureImage.Save(ms, ImageFormat.Png);
                 byte[] byteImage = ms.ToArray();
 
                 // PageNumber is one-based and PositionPage zero-based. A null PageNumber throws at
