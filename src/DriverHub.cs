@@ -321,12 +321,12 @@ namespace TeldaBex
                         }
                     }
                     handler.Sign();
-                    Clients.Client(connId).SigningResult(0, "OK");
+                    Clients.Client(connId).SigningResult(DriverReturnStatus.OK, "OK");
                 }
                 catch (TeldaBexException te)
                 {
                     string msg = te.Message;
-                    if (te.Code == 1 && msg != null && !msg.StartsWith("ERROR"))
+                    if (te.Code == DriverReturnStatus.ERROR_OTHER && msg != null && !msg.StartsWith("ERROR"))
                     {
                         msg = "ERROR: " + msg;
                     }
@@ -335,7 +335,7 @@ namespace TeldaBex
                 }
                 catch (Exception e)
                 {
-                    Clients.Client(connId).SigningResult(1, (e.Message.StartsWith("ERROR") ? "" : "ERROR: ") + e.Message);
+                    Clients.Client(connId).SigningResult(DriverReturnStatus.ERROR_OTHER, (e.Message.StartsWith("ERROR") ? "" : "ERROR: ") + e.Message);
                     Log.Error(e, workstepId);
                 }
                 finally
@@ -390,12 +390,12 @@ namespace TeldaBex
                 {
                     var handler = new WacomPadHandler(workstepId, url, eSigUrl);
                     handler.Sign();
-                    Clients.Client(connId).SigningResult(0, "OK");
+                    Clients.Client(connId).SigningResult(DriverReturnStatus.OK, "OK");
                 }
                 catch (TeldaBexException te)
                 {
                     string msg = te.Message;
-                    if (te.Code == 1 && msg != null && !msg.StartsWith("ERROR"))
+                    if (te.Code == DriverReturnStatus.ERROR_OTHER && msg != null && !msg.StartsWith("ERROR"))
                     {
                         msg = "ERROR: " + msg;
                     }
@@ -404,7 +404,7 @@ namespace TeldaBex
                 }
                 catch (Exception e)
                 {
-                    Clients.Client(connId).SigningResult(1, (e.Message.StartsWith("ERROR") ? "" : "ERROR: ") + e.Message);
+                    Clients.Client(connId).SigningResult(DriverReturnStatus.ERROR_OTHER, (e.Message.StartsWith("ERROR") ? "" : "ERROR: ") + e.Message);
                     Log.Error(e, workstepId);
                 }
                 finally
